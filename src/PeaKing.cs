@@ -1,0 +1,108 @@
+using Celeste;
+using Celeste.Mod.Fendevo.Entities;
+using Microsoft.Xna.Framework;
+using Monocle;
+using MonoMod.Cil;
+using MonoMod.RuntimeDetour;
+using MonoMod.Utils;
+using On.Celeste;
+using Celeste.Mod.Entities;
+
+namespace Celeste.Mod.Fendevo.Entities {
+	[CustomEntity("Fendevo/PeaKing")]
+	class PeaKing : Solid {
+
+        public Image image;
+        public Image image2;
+        public Image image3;
+
+        const float SquishHeight = 50f;
+
+		public PeaKing(EntityData data, Vector2 offset)
+            : base(data.Position + offset, 85, 85, false) {
+
+            AddTag(Tags.HUD);
+
+            Add( image = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping"] ) );
+            Add( image2 = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping_dead"] ) );
+            Add( image3 = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping_happy"] ) );
+
+            // Only the normal sprite shows until Added reads the session flags.
+            image2.Visible = image3.Visible = false;
+
+            image.Scale = Vector2.One / 4;
+            image2.Scale = Vector2.One / 4;
+            // The dead sprite is flattened to a quarter height to look crushed.
+            image2.Scale.Y = 1f / 16f;
+            image3.Scale = Vector2.One / 4;
+
+        }
+
+        public override void Added( Scene scene ) {
+            base.Added( scene );
+
+            // The state is restored from session flags; "appeased" is checked first and overrides
+            // "killed".
+            if ((scene as Level).Session.GetFlag("appeased")) {
+                image.Visible = false;
+                image2.Visible = false;
+                image3.Visible = true;
+                Collidable = false;
+            } else if ((scene as Level).Session.GetFlag("killed")) {
+                image.Visible = false;
+                image2.Visible = true;
+                image3.Visible = false;
+                Collidable = true;
+                // Lowering by 50 and cutting the height to a quarter leaves a flat body on the
+                // floor; with 85 units the hitbox becomes 21.25 high.
+                Y += SquishHeight;
+                Collider.Height /= 4f;
+            } else {
+                image.Visible = true;
+                image2.Visible = false;
+                image3.Visible = false;
+                Collidable = true;
+           }
+        }
+
+
+
+        public void Kill() {
+
+            // Only one kill per session, so the offset and height change are never applied twice.
+            if (SceneAs<Level>().Session.GetFlag("killed")) return;
+
+            Scene.Add( new Textbox( "CrossroadContest24_MelriRex_peacan2" ) );
+
+            image.Visible = false;
+            image2.Visible = true;
+            image3.Visible = false;
+
+            Collidable = true;
+            Y += SquishHeight;
+            Collider.Height /= 4f;
+            SceneAs<Level>().Session.SetFlag("killed", true );
+            // Killing the king turns on evil mode, so every pea guy starts firing.
+            SceneAs<Level>().Session.SetFlag("evilmode", true );
+
+        }
+        public void Appease() {
+            // Raises the body back only if it was squashed; the collider height stays reduced,
+            // which is harmless since collision is turned off.
+            if (image2.Visible)
+                Y -= SquishHeight;
+            image.Visible = false;
+            image2.Visible = false;
+            image3.Visible = true;
+            Collidable = false;
+            SceneAs<Level>().Session.SetFlag("appeased", true);
+            // Appeasing clears evil mode, so pea guys stop firing and go back to safe.
+            SceneAs<Level>().Session.SetFlag("evilmode", false );
+        }
+
+		public override void Render() {
+            image.RenderPosition = image3.RenderPosition = image2.RenderPosition = (Position - SceneAs<Level>().Camera.Position) * 6;
+			base.Render();
+		}
+	}
+}
