@@ -1,0 +1,10 @@
+namespace Celeste.Mod.Fendevo {
+	public class FendevoModule : EverestModule {
+
+		public override void Load() {
+		}
+
+		public override void Unload() {
+		}
+	}
+}
