@@ -371,8 +371,8 @@ namespace Celeste {
 
 		// Lines of "ID= text"; lines starting with # are comments.
 		public static void Load(string file) {
-			foreach (string line in File.ReadLines(file).Where(line => !line.StartsWith('#') && line.Contains('='))) {
-				texts[line[..line.IndexOf('=')].Trim()] = line[(line.IndexOf('=') + 1)..].Trim();
+			foreach (string[] pair in File.ReadLines(file).Where(line => !line.StartsWith('#') && line.Contains('=')).Select(line => line.Split('=', 2))) {
+				texts[pair[0].Trim()] = pair[1].Trim();
 			}
 		}
 
