@@ -88,11 +88,10 @@ namespace Celeste.Mod.Fendevo.Entities {
         public override void Awake(Scene scene) {
             base.Awake(scene);
 
-            // Removes this can when another can with the same safe value sits within 20 units, so
-            // only one of a close pair is kept; both cans run this check, so each sees the other
-            // as well.
+            // Removes this can when a can added before it, with the same safe value, sits within
+            // 20 units, so only the first of a close pair is kept.
             foreach(PeaCan p in scene.Tracker.GetEntities<PeaCan>()) {
-                if (p == this) continue;
+                if (p == this) break;
 
                 if (p.safe != safe) continue;
 
