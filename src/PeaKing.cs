@@ -16,7 +16,7 @@ namespace Celeste.Mod.Fendevo.Entities {
         public Image image2;
         public Image image3;
 
-        const float SquishHeight = 50f;
+        const float SquishHeight = 85f * 3f / 4f;
 
 		public PeaKing(EntityData data, Vector2 offset)
             : base(data.Position + offset, 85, 85, false) {
@@ -53,8 +53,8 @@ namespace Celeste.Mod.Fendevo.Entities {
                 image2.Visible = true;
                 image3.Visible = false;
                 Collidable = true;
-                // Lowering by 50 and cutting the height to a quarter leaves a flat body on the
-                // floor; with 85 units the hitbox becomes 21.25 high.
+                // Lowering by three quarters of 85 and cutting the height to a quarter leaves a flat
+                // body on the floor; the hitbox becomes 21.25 high.
                 Y += SquishHeight;
                 Collider.Height /= 4f;
             } else {

@@ -252,7 +252,7 @@ namespace Celeste.Mod.Fendevo.Tests {
 			king.Kill();
 			Step(level, 1);
 			Assert.Equal("ping_dead", Sprite(king));
-			Assert.Equal(165, king.Y);
+			Assert.Equal(200, king.Bottom);
 			Assert.Equal(85 / 4f, king.Collider.Height);
 			Assert.Empty(level.Entities.OfType<Textbox>());
 
