@@ -142,23 +142,23 @@ namespace Celeste.Mod.Fendevo.Entities {
 						}
 					}
 				} else if (Hold.ShouldHaveGravity) {
-					float num = 800f;
+					float gravity = 800f;
 					// Gravity is halved near the apex (|Speed.Y| <= 30) for a softer arc; fall
 					// speed is capped at 200.
 					if (Math.Abs(Speed.Y) <= 30f) {
-						num *= 0.5f;
+						gravity *= 0.5f;
 					}
-					float num2 = 350f;
+					float airFriction = 350f;
 					if (Speed.Y < 0f) {
 						// Air friction is halved while rising, so throws carry further on the way
 						// up.
-						num2 *= 0.5f;
+						airFriction *= 0.5f;
 					}
-					Speed.X = Calc.Approach(Speed.X, 0f, num2 * Engine.DeltaTime);
+					Speed.X = Calc.Approach(Speed.X, 0f, airFriction * Engine.DeltaTime);
 					if (noGravityTimer > 0f) {
 						noGravityTimer -= Engine.DeltaTime;
 					} else {
-						Speed.Y = Calc.Approach(Speed.Y, 200f, num * Engine.DeltaTime);
+						Speed.Y = Calc.Approach(Speed.Y, 200f, gravity * Engine.DeltaTime);
 					}
 				}
 				// Saved before moving so collision handlers can refer to where the can was this
