@@ -211,7 +211,7 @@ namespace Celeste.Mod.Fendevo.Entities {
             Vector2 positionRange;
 
 			if (dir.X > 0f) {
-				direction = 3.1415927f;
+				direction = MathHelper.Pi;
 				position = new Vector2(base.Right, base.Y - 4f);
 				positionRange = (Vector2.UnitY * 6f);
 			} else if (dir.X < 0f) {
@@ -219,11 +219,11 @@ namespace Celeste.Mod.Fendevo.Entities {
 				position = new Vector2(base.Left, base.Y - 4f);
 				positionRange = (Vector2.UnitY * 6f);
 			} else if (dir.Y > 0f) {
-				direction = -1.5707964f;
+				direction = -MathHelper.PiOver2;
 				position = new Vector2(base.X, base.Bottom);
 				positionRange = (Vector2.UnitX * 6f);
 			} else {
-				direction = 1.5707964f;
+				direction = MathHelper.PiOver2;
 				position = new Vector2(base.X, base.Top);
 				positionRange = (Vector2.UnitX * 6f);
 			}
