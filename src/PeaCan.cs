@@ -51,9 +51,9 @@ namespace Celeste.Mod.Fendevo.Entities {
 			Hold.PickupCollider = new Hitbox(16f, 22f, -8f, -16f);
 			Hold.SlowFall = false;
 			Hold.SlowRun = true;
-			Hold.OnPickup = new Action(OnPickup);
-			Hold.OnRelease = new Action<Vector2>(OnRelease);
-			Hold.OnHitSpring = new Func<Spring, bool>(HitSpring);
+			Hold.OnPickup = OnPickup;
+			Hold.OnRelease = OnRelease;
+			Hold.OnHitSpring = HitSpring;
 			Hold.SpeedGetter = () => Speed;
 			onCollideH = OnCollideH;
 			onCollideV = OnCollideV;
