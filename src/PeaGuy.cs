@@ -14,7 +14,7 @@ namespace Celeste.Mod.Fendevo.Entities {
 	class PeaGuy : Solid {
 
         Image image;
-        Image image2;
+        Image evilImage;
 
         public PeaGuy(EntityData data, Vector2 offset)
             : base(data.Position + offset, 55, 55, false) {
@@ -25,10 +25,10 @@ namespace Celeste.Mod.Fendevo.Entities {
 
 
             Add( image = new Image( GFX.Game[ "CrossroadContest24/MelriRex/peaguy" ] ) );
-            Add( image2 = new Image( GFX.Game[ "CrossroadContest24/MelriRex/peaguy_evil" ] ) );
+            Add( evilImage = new Image( GFX.Game[ "CrossroadContest24/MelriRex/peaguy_evil" ] ) );
 
             image.Scale = Vector2.One / 4;
-            image2.Scale = Vector2.One / 4;
+            evilImage.Scale = Vector2.One / 4;
 
             OnDashCollide = OnDashed;
 
@@ -45,9 +45,9 @@ namespace Celeste.Mod.Fendevo.Entities {
         public void setimage() {
             if(SceneAs<Level>().Session.GetFlag( "evilmode" )) {
                 image.Visible = false;
-                image2.Visible = true;
+                evilImage.Visible = true;
             } else {
-                image2.Visible = false;    
+                evilImage.Visible = false;    
                 image.Visible = true;
             }
         }
@@ -60,7 +60,7 @@ namespace Celeste.Mod.Fendevo.Entities {
 
             // In evil mode it fires one deadly pea toward the player every 2 seconds, and only
             // when the player is within 200 units.
-            if(image2.Visible && Scene.OnInterval(2) && Scene.Tracker.GetEntity<Player>() is Player p ) {
+            if(evilImage.Visible && Scene.OnInterval(2) && Scene.Tracker.GetEntity<Player>() is Player p ) {
                 if (Vector2.Distance(p.Position, this.Position) > 200) return;
 
                 Vector2 angle = Calc.SafeNormalize( p.Position - Center );
@@ -72,7 +72,7 @@ namespace Celeste.Mod.Fendevo.Entities {
 
         public override void Render() {
             image.RenderPosition = (Position - SceneAs<Level>().Camera.Position) * 6;
-            image2.RenderPosition = image.RenderPosition;
+            evilImage.RenderPosition = image.RenderPosition;
             base.Render();
         }
 
