@@ -13,8 +13,8 @@ namespace Celeste.Mod.Fendevo.Entities {
 	class PeaKing : Solid {
 
         public Image image;
-        public Image image2;
-        public Image image3;
+        public Image deadImage;
+        public Image happyImage;
 
         const float SquishHeight = 85f * 3f / 4f;
 
@@ -24,17 +24,17 @@ namespace Celeste.Mod.Fendevo.Entities {
             AddTag(Tags.HUD);
 
             Add( image = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping"] ) );
-            Add( image2 = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping_dead"] ) );
-            Add( image3 = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping_happy"] ) );
+            Add( deadImage = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping_dead"] ) );
+            Add( happyImage = new Image( GFX.Game[ "CrossroadContest24/MelriRex/ping_happy"] ) );
 
             // Only the normal sprite shows until Added reads the session flags.
-            image2.Visible = image3.Visible = false;
+            deadImage.Visible = happyImage.Visible = false;
 
             image.Scale = Vector2.One / 4;
-            image2.Scale = Vector2.One / 4;
+            deadImage.Scale = Vector2.One / 4;
             // The dead sprite is flattened to a quarter height to look crushed.
-            image2.Scale.Y = 1f / 16f;
-            image3.Scale = Vector2.One / 4;
+            deadImage.Scale.Y = 1f / 16f;
+            happyImage.Scale = Vector2.One / 4;
 
         }
 
@@ -45,13 +45,13 @@ namespace Celeste.Mod.Fendevo.Entities {
             // "killed".
             if ((scene as Level).Session.GetFlag("appeased")) {
                 image.Visible = false;
-                image2.Visible = false;
-                image3.Visible = true;
+                deadImage.Visible = false;
+                happyImage.Visible = true;
                 Collidable = false;
             } else if ((scene as Level).Session.GetFlag("killed")) {
                 image.Visible = false;
-                image2.Visible = true;
-                image3.Visible = false;
+                deadImage.Visible = true;
+                happyImage.Visible = false;
                 Collidable = true;
                 // Lowering by three quarters of 85 and cutting the height to a quarter leaves a flat
                 // body on the floor; the hitbox becomes 21.25 high.
@@ -59,8 +59,8 @@ namespace Celeste.Mod.Fendevo.Entities {
                 Collider.Height /= 4f;
             } else {
                 image.Visible = true;
-                image2.Visible = false;
-                image3.Visible = false;
+                deadImage.Visible = false;
+                happyImage.Visible = false;
                 Collidable = true;
            }
         }
@@ -75,8 +75,8 @@ namespace Celeste.Mod.Fendevo.Entities {
             Scene.Add( new Textbox( "CrossroadContest24_MelriRex_peacan2" ) );
 
             image.Visible = false;
-            image2.Visible = true;
-            image3.Visible = false;
+            deadImage.Visible = true;
+            happyImage.Visible = false;
 
             Collidable = true;
             Y += SquishHeight;
@@ -89,11 +89,11 @@ namespace Celeste.Mod.Fendevo.Entities {
         public void Appease() {
             // Raises the body back only if it was squashed; the collider height stays reduced,
             // which is harmless since collision is turned off.
-            if (image2.Visible)
+            if (deadImage.Visible)
                 Y -= SquishHeight;
             image.Visible = false;
-            image2.Visible = false;
-            image3.Visible = true;
+            deadImage.Visible = false;
+            happyImage.Visible = true;
             Collidable = false;
             SceneAs<Level>().Session.SetFlag("appeased", true);
             // Appeasing clears evil mode, so pea guys stop firing and go back to safe.
@@ -101,7 +101,7 @@ namespace Celeste.Mod.Fendevo.Entities {
         }
 
 		public override void Render() {
-            image.RenderPosition = image3.RenderPosition = image2.RenderPosition = (Position - SceneAs<Level>().Camera.Position) * 6;
+            image.RenderPosition = happyImage.RenderPosition = deadImage.RenderPosition = (Position - SceneAs<Level>().Camera.Position) * 6;
 			base.Render();
 		}
 	}
