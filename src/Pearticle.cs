@@ -18,7 +18,7 @@ namespace Celeste.Mod.Fendevo.Entities {
 
         Vector2 dir;
 
-        bool was = false;
+        bool wasInSolid = false;
 
         public Pearticle( Vector2 location, Vector2 dir, bool safe = false ) {
 
@@ -40,7 +40,7 @@ namespace Celeste.Mod.Fendevo.Entities {
             base.Awake(scene);
             // Records whether the pea spawned inside a solid, as peas fired from a pea guy do, so
             // it is not removed at once.
-            was = CollideCheck<Solid>();
+            wasInSolid = CollideCheck<Solid>();
         }
 
         public override void Update() {
@@ -51,7 +51,7 @@ namespace Celeste.Mod.Fendevo.Entities {
 
             // Removed only when it enters a solid after having been clear, so it can travel out of
             // its spawner first.
-            if( !was && CollideCheck<Solid>() ) {
+            if( !wasInSolid && CollideCheck<Solid>() ) {
                 RemoveSelf();
             }
 
@@ -60,7 +60,7 @@ namespace Celeste.Mod.Fendevo.Entities {
                 Scene.Tracker.GetEntity<Player>()?.Die(Vector2.Zero);
             }
 
-            was = CollideCheck<Solid>();
+            wasInSolid = CollideCheck<Solid>();
         }
 
         public override void Render() {
