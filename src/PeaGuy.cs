@@ -63,10 +63,10 @@ namespace Celeste.Mod.Fendevo.Entities {
             if(evilImage.Visible && Scene.OnInterval(2) && Scene.Tracker.GetEntity<Player>() is Player p ) {
                 if (Vector2.Distance(p.Position, this.Position) > 200) return;
 
-                Vector2 angle = Calc.SafeNormalize( p.Position - Center );
+                Vector2 direction = Calc.SafeNormalize( p.Position - Center );
 
                 // image.Visible is false here, so these peas are never safe.
-                Scene.Add(new Pearticle(Center, angle, image.Visible));
+                Scene.Add(new Pearticle(Center, direction, image.Visible));
             }
         }
 
